@@ -1,0 +1,221 @@
+// Stand-in for jabber-net (not served on NuGet): a small XMPP client over plain TCP, written from
+// RFC 6120/6121: stream, SASL PLAIN, resource binding, presence and chat messages. No TLS.
+using System;
+using System.IO;
+using System.Net.Security;
+using System.Text;
+using System.Threading;
+using System.Xml;
+using bedrock;
+using jabber.connection;
+using jabber.protocol;
+using jabber.protocol.client;
+
+namespace jabber.client
+{
+	public delegate void MessageHandler(object sender, Message msg);
+
+	public class JabberClient
+	{
+		private const string BIND_ID = "bind_1";
+
+		private StanzaStream m_pStream;
+		private XmlElement m_pFeatures;
+
+		public string NetworkHost { get; set; }
+		public string User { get; set; }
+		public string Server { get; set; }
+		public string Password { get; set; }
+		public int Port { get; set; } = 5222;
+		public string Resource { get; set; }
+		public bool PlaintextAuth { get; set; }
+		public bool IsAuthenticated { get; private set; }
+
+		public event MessageHandler OnMessage;
+		public event ObjectHandler OnAuthenticate;
+		// Never raised: there is no TLS, so there is no certificate to check.
+#pragma warning disable CS0067
+		public event RemoteCertificateValidationCallback OnInvalidCertificate;
+#pragma warning restore CS0067
+		public event ExceptionHandler OnError;
+		public event ObjectHandler OnDisconnect;
+		public event StanzaStreamHandler OnConnect;
+		public event ProtocolHandler OnStreamError;
+		public event ProtocolHandler OnAuthError;
+
+		// Opens the stream and reads the server's features; a client already connected starts over.
+		public void Connect()
+		{
+			StanzaStream pOld = m_pStream;
+			m_pStream = null;
+			IsAuthenticated = false;
+			if (pOld != null)
+			{
+				pOld.Close();
+			}
+
+			try
+			{
+				StanzaStream pStream = new StanzaStream(NetworkHost ?? Server, Port);
+				pStream.ReadTimeout = 10000;
+				pStream.Open(Server);
+				m_pFeatures = pStream.ReadStanza();
+				pStream.ReadTimeout = Timeout.Infinite;
+				m_pStream = pStream;
+			}
+			catch (Exception ex)
+			{
+				Raise(OnError, ex);
+				return;
+			}
+
+			if (OnConnect != null)
+			{
+				OnConnect(this, m_pStream);
+			}
+		}
+
+		// SASL PLAIN with User and Password; the rest of the login runs on the reading thread.
+		public void Login()
+		{
+			StanzaStream pStream = m_pStream;
+			if (pStream == null)
+			{
+				return;
+			}
+			if (!PlaintextAuth || m_pFeatures == null || m_pFeatures.GetElementsByTagName("mechanisms", URI.SASL).Count == 0)
+			{
+				Raise(OnError, new InvalidOperationException("The server offers no plain text login"));
+				return;
+			}
+
+			string sUser = User.Contains("@") ? User.Substring(0, User.IndexOf('@')) : User;
+			string sPlain = Convert.ToBase64String(Encoding.UTF8.GetBytes("\0" + sUser + "\0" + Password));
+
+			Thread pThread = new Thread(() => ReadLoop(pStream));
+			pThread.IsBackground = true;
+			pStream.Write("<auth xmlns='" + URI.SASL + "' mechanism='PLAIN'>" + sPlain + "</auth>");
+			pThread.Start();
+		}
+
+		public void Message(string sTo, string sBody)
+		{
+			StanzaStream pStream = m_pStream;
+			if (pStream != null)
+			{
+				pStream.Write(jabber.protocol.client.Message.Create(sTo, sBody));
+			}
+		}
+
+		public void Close()
+		{
+			StanzaStream pStream = m_pStream;
+			m_pStream = null;
+			IsAuthenticated = false;
+			if (pStream != null)
+			{
+				pStream.Close();
+				if (OnDisconnect != null)
+				{
+					OnDisconnect(this);
+				}
+			}
+		}
+
+		private void ReadLoop(StanzaStream pStream)
+		{
+			try
+			{
+				XmlElement pStanza;
+				while ((pStanza = pStream.ReadStanza()) != null && pStream == m_pStream)
+				{
+					if (!Handle(pStream, pStanza))
+					{
+						return;
+					}
+				}
+				if (pStream == m_pStream)
+				{
+					m_pStream = null;
+					IsAuthenticated = false;
+					pStream.Close();
+					if (OnDisconnect != null)
+					{
+						OnDisconnect(this);
+					}
+				}
+			}
+			catch (Exception ex)
+			{
+				// A stream that Close() or Connect() ended is no error.
+				if (pStream == m_pStream)
+				{
+					m_pStream = null;
+					IsAuthenticated = false;
+					Raise(OnError, ex);
+				}
+			}
+		}
+
+		// false ends the reading.
+		private bool Handle(StanzaStream pStream, XmlElement pStanza)
+		{
+			switch (pStanza.LocalName)
+			{
+				case "success":
+					pStream.Open(Server);
+					break;
+				case "failure":
+					m_pStream = null;
+					pStream.Close();
+					if (OnAuthError != null)
+					{
+						OnAuthError(this, pStanza);
+					}
+					return false;
+				case "features":
+					if (pStanza.GetElementsByTagName("bind", URI.BIND).Count > 0)
+					{
+						pStream.Write(jabber.protocol.iq.Bind.Request(BIND_ID, Resource));
+					}
+					break;
+				case "iq":
+					if (pStanza.GetAttribute("id") == BIND_ID && pStanza.GetAttribute("type") == "result")
+					{
+						pStream.Write("<presence/>");
+						IsAuthenticated = true;
+						if (OnAuthenticate != null)
+						{
+							OnAuthenticate(this);
+						}
+					}
+					break;
+				case "message":
+					Message pMessage = new Message(pStanza);
+					if (pMessage.Body != null && OnMessage != null)
+					{
+						OnMessage(this, pMessage);
+					}
+					break;
+				case "error":
+					m_pStream = null;
+					IsAuthenticated = false;
+					pStream.Close();
+					if (OnStreamError != null)
+					{
+						OnStreamError(this, pStanza);
+					}
+					return false;
+			}
+			return true;
+		}
+
+		private void Raise(ExceptionHandler pHandler, Exception ex)
+		{
+			if (pHandler != null)
+			{
+				pHandler(this, ex);
+			}
+		}
+	}
+}
