@@ -343,6 +343,109 @@ internal abstract class SellazaAct7Table
         return bResult;
       }
 
+      protected virtual bool InternalSetField(DBFieldDescriptor pFieldDesc, Object pItem, string sValue)
+      {
+        bool bResult = false;
+
+        try
+        {
+          if (pFieldDesc != null)
+          {
+            Act.Framework.Database.FieldDataType eACTFieldType = pFieldDesc.ACTFieldType;
+            Object pValue = sValue;
+
+            // The text is turned into the field's own type; an empty text clears a field that
+            // does not hold text.
+            if ((sValue == null || sValue.Length == 0) &&
+                eACTFieldType != FieldDataType.FieldCharacter && eACTFieldType != FieldDataType.FieldMemo)
+            {
+              pValue = null;
+            }
+            else if (eACTFieldType == FieldDataType.FieldNumber)
+            {
+              pValue = Convert.ToInt32(sValue, System.Globalization.CultureInfo.InvariantCulture);
+            }
+            else if (eACTFieldType == FieldDataType.FieldCurrency || eACTFieldType == FieldDataType.FieldDouble)
+            {
+              pValue = Convert.ToDecimal(sValue, System.Globalization.CultureInfo.InvariantCulture);
+            }
+            else if (eACTFieldType == FieldDataType.FieldYesNo)
+            {
+              pValue = Convert.ToBoolean(sValue);
+            }
+            else if (eACTFieldType == FieldDataType.FieldDate || eACTFieldType == FieldDataType.FieldDateTime)
+            {
+              pValue = Module1.StringToDateTimeArray(sValue)[0];
+            }
+
+            pFieldDesc.SetValue(pItem, pValue);
+
+            bResult = true;
+          }
+        }
+        catch (Exception ex)
+        {
+          Module1.SellazaErrorLogWrite(ex.ToString(), ex);
+        }
+
+        GC.KeepAlive(this);
+        return bResult;
+      }
+
+      protected virtual bool InternalGetFieldAsBool(DBFieldDescriptor pFieldDesc, Object pItem)
+      {
+        bool bResult = false;
+
+        try
+        {
+          if (pFieldDesc != null && pItem != null)
+          {
+            Object pValue = pFieldDesc.GetValue(pItem);
+
+            // An empty field reads as false.
+            if (pValue != null)
+            {
+              bResult = Convert.ToBoolean(pValue);
+            }
+          }
+        }
+        catch (Exception ex)
+        {
+          Module1.SellazaErrorLogWrite("InternalGetFieldAsBool(" + pFieldDesc.ColumnName + ")");
+          Module1.SellazaErrorLogWrite(ex.ToString(), ex);
+        }
+
+        GC.KeepAlive(this);
+        return bResult;
+      }
+
+      protected virtual double InternalGetFieldAsDouble(DBFieldDescriptor pFieldDesc, Object pItem)
+      {
+        double dResult = 0;
+
+        try
+        {
+          if (pFieldDesc != null && pItem != null)
+          {
+            Object pValue = pFieldDesc.GetValue(pItem);
+
+            // An empty field reads as 0.
+            if (pValue != null)
+            {
+              dResult = Convert.ToDouble(pValue);
+            }
+          }
+        }
+        catch (Exception ex)
+        {
+          Module1.SellazaErrorLogWrite("InternalGetFieldAsDouble(" + pFieldDesc.ColumnName + ")");
+          Module1.SellazaErrorLogWrite(ex.ToString(), ex);
+        }
+
+        GC.KeepAlive(this);
+        return dResult;
+      }
+
       /*
       * Set a Phone field, using a string, which might be null or empty
       */
