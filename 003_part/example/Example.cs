@@ -1,5 +1,6 @@
 // Adds contacts through the contact table, over the in-memory Act.Framework stand-in, and lists
-// them by last name with their phone and groups. Each argument is one contact: First,Last,Phone.
+// them by last name with their phone and groups, then schedules a call with the first of them
+// through the activity table. Each argument is one contact: First,Last,Phone.
 using System;
 using Act.Framework;
 using Act.Framework.Groups;
@@ -40,7 +41,23 @@ internal class Example
       for (bool bMoved = pContacts.MoveFirst(); bMoved; bMoved = pContacts.MoveNext())
       {
         Console.WriteLine(pContacts.GetFieldAsString("LASTNAME") + ", " + pContacts.GetFieldAsString("FIRSTNAME") + "\t" +
-                          pContacts.GetFieldAsString("BUSINESS_PHONE") + "\t" + pContacts.GetGroupNames(true));
+                          pContacts.GetFieldAsString("BUSINESS_PHONE") + "\t" + pContacts.GetGroupNames(true) + "\t" +
+                          pContacts.GetFieldAsString("CONTACTID"));
       }
+
+      SellazaAct7ActivityTable pActivities = new SellazaAct7ActivityTable(pActFW);
+      pActivities.Open();
+      pContacts.MoveFirst();
+
+      pActivities.AddRecord();
+      pActivities.SetField("REGARDING", "Call " + pContacts.GetFieldAsString("FIRSTNAME"));
+      pActivities.SetField("STARTTIME", DateTime.Today.AddHours(10));
+      pActivities.SetField("ENDTIME", DateTime.Today.AddHours(10.5));
+      pActivities.SetField("CLXCONTACTLINKS", pContacts.GetFieldAsString("CONTACTID"));
+      pActivities.SetField("CLXGROUPS", "Sales");
+      pActivities.SaveRecord();
+
+      Console.WriteLine(pActivities.GetFieldAsString("REGARDING") + "\t" + pActivities.GetFieldAsString("STARTTIME") + "\t" +
+                        pActivities.GetFieldAsString("CLXCONTACTLINKS") + "\t" + pActivities.GetFieldAsString("CLXGROUPS"));
     }
 }

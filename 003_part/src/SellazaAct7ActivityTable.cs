@@ -6,10 +6,13 @@ using System.Windows.Forms;
 
 using Act.Framework;
 using Act.Framework.Activities;
+using Act.Framework.Contacts;
 using Act.Framework.Database;
 using Act.Framework.Histories;
 using Act.Framework.Groups;
+using Act.Framework.Security;
 using Act.Framework.SupplementalFiles;
+using Act.Shared.Collections;
 using SellazaAct7Lists;
 
 
@@ -40,6 +43,22 @@ internal class SellazaAct7ActivityTable : SellazaAct7Table
 
 	protected int m_iOnEvent;
 
+
+	public SellazaAct7ActivityTable(ActFramework pActFW) : base(pActFW)
+	{
+		m_pActivities = new SellazaAct7Lists.ListManager(pActFW, 'A');
+		m_pActivity = null;
+		m_pActivityTemplate = null;
+		// -1: no recurrence day given; 1900-01-01: no date given.
+		m_iRecurDayType = -1;
+		m_iRecurDay = -1;
+		m_bFilterCleared = false;
+		m_psParentId = null;
+		m_psSyncAccessorId = null;
+		m_dtExceptionStartTime = new DateTime(1900, 1, 1, 0, 0, 0);
+		m_dtStartFilter = new DateTime(1900, 1, 1, 0, 0, 0);
+		m_dtEndFilter = new DateTime(1900, 1, 1, 0, 0, 0);
+	}
 
 	public override bool Sort(
 		string sField,
@@ -93,9 +112,18 @@ internal class SellazaAct7ActivityTable : SellazaAct7Table
 		bool bRetval=false;
 
 		if (sFieldName != null) {
+			// RECURDAYTYPE and RECURDAY wait for SaveRecord to write them to the recurrence spec.
+			if (sFieldName.Equals("RECURDAYTYPE")) {
+				m_iRecurDayType = Convert.ToInt32(bValue);
+				bRetval = true;
+			}
+			else if (sFieldName.Equals("RECURDAY")) {
+				m_iRecurDay = Convert.ToInt32(bValue);
+				bRetval = true;
+			}
 			// While a record is being added, values go to the template; otherwise they go to the
 			// current activity.
-			if (m_bAddingRecord) {
+			else if (m_bAddingRecord) {
 				FieldDescriptor pDescriptor;
 				pDescriptor = m_pActFW.Activities.GetFieldDescriptor(sFieldName);
 				bRetval = InternalSetField(pDescriptor,
@@ -649,6 +677,7 @@ internal class SellazaAct7ActivityTable : SellazaAct7Table
 		bool bResortedList = false;
 
 		string sTempSortField = m_sSortField;
+		bool bTempSortAscending = m_bSortAscending;
 		// The search below stops at the first match, so the list must be newest-first by creation
 		// date; any other sort field, or an ascending edit or creation date sort, is replaced for
 		// the duration of the search.
@@ -689,7 +718,7 @@ internal class SellazaAct7ActivityTable : SellazaAct7Table
 		// Restores the caller's sort field and direction so the list order seen outside is
 		// unchanged.
 		if (bResortedList == true) {
-			Sort(m_sSortTypes, sTempSortField, m_bSortAscending);
+			Sort(m_sSortTypes, sTempSortField, bTempSortAscending);
 		}
 
 
@@ -843,5 +872,450 @@ internal class SellazaAct7ActivityTable : SellazaAct7Table
 		}
 
 		return pGroupIds;
+	}
+
+	public override bool Open()
+	{
+		m_iDBPos = -1;
+		m_pActivity = null;
+
+		// Until a sort names the types, the table holds the default ones.
+		if (m_sSortTypes.Length == 0) {
+			return Sort(m_sSortField, m_bSortAscending);
+		}
+		return RefreshTable();
+	}
+
+
+	// sTypes: the one-digit type ids of the activities that the table holds.
+	public override bool Sort(
+		string sTypes,
+		string sField,
+		bool bAscending)
+	{
+		m_sSortTypes = sTypes;
+		m_sSortField = sField;
+		m_bSortAscending = bAscending;
+
+		return RefreshTable();
+	}
+
+
+	public override ArrayList GetFieldList()
+	{
+		return CreateFieldInfoList(m_pActFW.Activities.Fields, null);
+	}
+
+
+	public override int GetCount()
+	{
+		return m_pActivities.Count;
+	}
+
+
+	public override bool MoveFirst()
+	{
+		return MoveToPos(0);
+	}
+
+
+	public override bool MoveNext()
+	{
+		return MoveToPos(m_iDBPos + 1);
+	}
+
+
+	public override bool MoveToPos(
+		int iPos)
+	{
+		if ((iPos < 0) || (iPos >= m_pActivities.Count)) {
+			return false;
+		}
+		m_iDBPos = iPos;
+		m_pActivity = m_pActivities[iPos] as Activity;
+		return true;
+	}
+
+
+	public override bool MoveToRecord(
+		string sId)
+	{
+		int iIndex;
+		for (iIndex=0;
+			 iIndex < m_pActivities.Count;
+			 iIndex++) {
+			if ((m_pActivities[iIndex] as Activity).ActivityId.ToString().Equals(sId, StringComparison.OrdinalIgnoreCase)) {
+				return MoveToPos(iIndex);
+			}
+		}
+		return false;
+	}
+
+
+	public override string GetFieldAsString(
+		string sFieldName)
+	{
+		string sValue = "";
+		try {
+			if (m_pActivity == null) {
+				sValue = "";
+			}
+			else if (sFieldName.Equals("CLXCONTACTLINKS") ||
+					 sFieldName.Equals("ACTIVITYCONTACTS")) {
+				sValue = GetLinkedContactIds();
+			}
+			else if (sFieldName.Equals("CLXGROUPS")) {
+				sValue = GetGroupNames();
+			}
+			else if (sFieldName.Equals("EXCEPTIONDATES")) {
+				// The cleared, deleted and status-exception dates, separated by tabs.
+				string []saDates = { GetClearedDates(), GetDeletedDates(), GetStatusExceptionDates() };
+				sValue = String.Join("\t", Array.FindAll(saDates, sDates => sDates.Length > 0));
+			}
+			else if (sFieldName.Equals("ALARMCLEAREDDATES")) {
+				sValue = GetAlarmClearedDates();
+			}
+			else if (sFieldName.Equals("ORGANIZEUSERID")) {
+				sValue = (m_pActivity.Organizer != null) ? m_pActivity.Organizer.UserId.ToString() : "";
+			}
+			else if (sFieldName.StartsWith("ATTACHMENT") == true) {
+				sValue = GetAttachmentFieldAsString(sFieldName, m_pActivity.Attachment);
+			}
+			else if (sFieldName.Equals("ISRECURENDLESS")) {
+				sValue = m_pActivity.RecurSpec.IsEndless.ToString();
+			}
+			else if (sFieldName.Equals("RECURENDDATE")) {
+				sValue = Module1.DateTimeToSellazaString(m_pActivity.RecurSpec.EndDate);
+			}
+			else {
+				FieldDescriptor pDescriptor;
+				pDescriptor = m_pActFW.Activities.GetFieldDescriptor(sFieldName);
+				Object pValue = (pDescriptor != null) ? pDescriptor.GetValue(m_pActivity) : null;
+				// Dates are given as yyyy-MM-dd HH:mm:ss.
+				sValue = (pValue is DateTime) ?
+					Module1.DateTimeToSellazaString((DateTime)pValue) :
+					Convert.ToString(pValue, System.Globalization.CultureInfo.InvariantCulture);
+			}
+		}
+		catch (Exception e) {
+			Module1.SellazaErrorLogWrite("Exception: SellazaAct7Activity::GetFieldAsString(" + sFieldName + ")");
+			Module1.SellazaErrorLogWrite(e.ToString(), e);
+		}
+
+		GC.KeepAlive(this);
+		return sValue;
+	}
+
+
+	// 1900-01-01 stands for an empty date.
+	public override DateTime GetFieldAsDate(
+		string sFieldName)
+	{
+		DateTime dtValue = new DateTime(1900, 1, 1, 0, 0, 0);
+		try {
+			if (m_pActivity == null) {
+				dtValue = new DateTime(1900, 1, 1, 0, 0, 0);
+			}
+			else if (sFieldName.StartsWith("ATTACHMENT") == true) {
+				dtValue = GetAttachmentFieldAsDate(sFieldName, m_pActivity.Attachment);
+			}
+			else if (sFieldName.Equals("RECURENDDATE")) {
+				dtValue = m_pActivity.RecurSpec.EndDate;
+			}
+			else {
+				FieldDescriptor pDescriptor;
+				pDescriptor = m_pActFW.Activities.GetFieldDescriptor(sFieldName);
+				Object pValue = (pDescriptor != null) ? pDescriptor.GetValue(m_pActivity) : null;
+				if (pValue != null) {
+					dtValue = (DateTime)pValue;
+				}
+			}
+		}
+		catch (Exception e) {
+			Module1.SellazaErrorLogWrite("Exception: SellazaAct7Activity::GetFieldAsDate(" + sFieldName + ")");
+			Module1.SellazaErrorLogWrite(e.ToString(), e);
+		}
+
+		GC.KeepAlive(this);
+		return dtValue;
+	}
+
+
+	public override Int32 GetFieldAsInt(
+		string sFieldName)
+	{
+		// The attachment's numbers come from the attachment, the others as GetFieldAsDouble reads
+		// them.
+		if ((m_pActivity != null) && (sFieldName.StartsWith("ATTACHMENT") == true)) {
+			return GetAttachmentFieldAsInt(sFieldName, m_pActivity.Attachment);
+		}
+		return Convert.ToInt32(GetFieldAsDouble(sFieldName));
+	}
+
+
+	public override bool GetFieldAsBool(
+		string sFieldName)
+	{
+		if (m_pActivity == null) {
+			return false;
+		}
+		else if (sFieldName.StartsWith("ATTACHMENT") == true) {
+			return GetAttachmentFieldAsBool(sFieldName, m_pActivity.Attachment);
+		}
+		else if (sFieldName.Equals("ISRECURENDLESS")) {
+			return m_pActivity.RecurSpec.IsEndless;
+		}
+		return InternalGetFieldAsBool(m_pActFW.Activities.GetFieldDescriptor(sFieldName), m_pActivity);
+	}
+
+
+	// The new activity exists only as a template until SaveRecord schedules it.
+	public override bool AddRecord()
+	{
+		m_pActivityTemplate = new ActivityTemplate(m_pActFW.Activities);
+		m_bAddingRecord = true;
+		return true;
+	}
+
+
+	public override bool SaveRecord()
+	{
+		bool bRetval = false;
+		try {
+			UpdateDayAndDayType();
+			m_iRecurDayType = -1;
+			m_iRecurDay = -1;
+
+			if (m_bAddingRecord == true) {
+				m_pActFW.Activities.Schedule(m_pActivityTemplate);
+				m_bAddingRecord = false;
+				RefreshTable();
+				// The table moves to the new activity.
+				FindRecordByTemplate(m_pActivityTemplate);
+				bRetval = true;
+			}
+			else if (m_pActivity != null) {
+				m_pActivity.Update();
+				bRetval = RefreshTable();
+			}
+		}
+		catch (Exception e) {
+			Module1.SellazaErrorLogWrite("Exception: SellazaAct7Activity::SaveRecord()");
+			Module1.SellazaErrorLogWrite(e.ToString(), e);
+		}
+
+		GC.KeepAlive(this);
+		return bRetval;
+	}
+
+
+	public override bool CancelRecord()
+	{
+		if (m_bAddingRecord == true) {
+			m_bAddingRecord = false;
+			m_pActivityTemplate = null;
+		}
+		else if (m_pActivity != null) {
+			m_pActivity.CancelUpdate();
+		}
+		m_iRecurDayType = -1;
+		m_iRecurDay = -1;
+		return true;
+	}
+
+
+	public override bool DeleteRecord(
+		string sID,
+		bool bDeleteChildren)
+	{
+		bool bRetval = false;
+		try {
+			Activity pActivity = m_pActFW.Activities.GetActivity(new Guid(sID));
+			if (pActivity != null) {
+				// After STARTTIME=, a recurring activity loses only that occurrence, which joins
+				// its deleted dates.
+				if ((m_dtExceptionStartTime.Year != 1900) &&
+					(pActivity.RecurSpec.DayType != ActivityRecurDayType.None)) {
+					DateTime []dtaDeletedDates = new DateTime[pActivity.DeletedDates.Length + 1];
+					pActivity.DeletedDates.CopyTo(dtaDeletedDates, 0);
+					dtaDeletedDates[pActivity.DeletedDates.Length] = m_dtExceptionStartTime;
+					m_pActFW.Activities.SetActivityExceptions(pActivity,
+															  pActivity.ClearedDates,
+															  pActivity.AlarmClearedDates,
+															  dtaDeletedDates,
+															  pActivity.StatusExceptions);
+				}
+				else {
+					m_pActFW.Activities.DeleteActivity(pActivity);
+				}
+				m_dtExceptionStartTime = new DateTime(1900, 1, 1, 0, 0, 0);
+				bRetval = RefreshTable();
+			}
+		}
+		catch (Exception e) {
+			Module1.SellazaErrorLogWrite("Exception: SellazaAct7Activity::DeleteRecord(" + sID + ")");
+			Module1.SellazaErrorLogWrite(e.ToString(), e);
+		}
+
+		GC.KeepAlive(this);
+		return bRetval;
+	}
+
+
+	// Clears the activity, recording a history of the type whose number sCode holds.
+	public override bool CompleteRecord(
+		string sID,
+		bool bCompleteChildren,
+		string sCode)
+	{
+		bool bRetval = false;
+		try {
+			Activity pActivity = m_pActFW.Activities.GetActivity(new Guid(sID));
+			if (pActivity != null) {
+				m_pActFW.Activities.ClearActivity(pActivity, GetHistoryType(Convert.ToInt32(sCode)));
+				bRetval = RefreshTable();
+			}
+		}
+		catch (Exception e) {
+			Module1.SellazaErrorLogWrite("Exception: SellazaAct7Activity::CompleteRecord(" + sID + ")");
+			Module1.SellazaErrorLogWrite(e.ToString(), e);
+		}
+
+		GC.KeepAlive(this);
+		return bRetval;
+	}
+
+
+	// Reads the table again in its order; it stays on its record while that is still in it.
+	public override bool RefreshTable()
+	{
+		FieldDescriptor pSortDescriptor = m_pActFW.Activities.GetFieldDescriptor(m_sSortField);
+
+		m_pActivities.RetrieveList();
+		m_pActivities.Filter(IsInTable);
+		if (pSortDescriptor != null) {
+			m_pActivities.Sort(new FieldValueComparer(pSortDescriptor.ColumnName, m_bSortAscending));
+		}
+
+		int iIndex;
+		m_iDBPos = -1;
+		for (iIndex=0;
+			 iIndex < m_pActivities.Count;
+			 iIndex++) {
+			if (m_pActivities[iIndex] == m_pActivity) {
+				m_iDBPos = iIndex;
+			}
+		}
+		if (m_iDBPos == -1) {
+			m_pActivity = null;
+		}
+
+		GC.KeepAlive(this);
+		return true;
+	}
+
+
+	// The table's filters: its sort types, FILTER_CLEARED, STARTFILTER= and ENDFILTER= (1900:
+	// no bound), PARENTID= (a linked contact) and SYNCACCESSORID= (the organizer).
+	protected bool IsInTable(
+		object pItem)
+	{
+		Activity pActivity = pItem as Activity;
+
+		if (m_sSortTypes.IndexOf(pActivity.ActivityTypeId.ToString()) < 0) {
+			return false;
+		}
+		if (m_bFilterCleared && pActivity.IsCleared) {
+			return false;
+		}
+		if ((m_dtStartFilter.Year != 1900) && (pActivity.EndTime < m_dtStartFilter)) {
+			return false;
+		}
+		if ((m_dtEndFilter.Year != 1900) && (pActivity.StartTime > m_dtEndFilter)) {
+			return false;
+		}
+		if ((String.IsNullOrEmpty(m_psParentId) == false) &&
+			(pActivity.Contacts.Exists(pContact => pContact.ID.ToString().Equals(m_psParentId, StringComparison.OrdinalIgnoreCase)) == false)) {
+			return false;
+		}
+		if ((String.IsNullOrEmpty(m_psSyncAccessorId) == false) &&
+			((pActivity.Organizer == null) ||
+			 (pActivity.Organizer.UserId.ToString().Equals(m_psSyncAccessorId, StringComparison.OrdinalIgnoreCase) == false))) {
+			return false;
+		}
+		return true;
+	}
+
+
+	// The record that the setters write to: the template while adding, else the current activity.
+	protected ActivityTemplate GetEditedActivity()
+	{
+		return m_bAddingRecord ? m_pActivityTemplate : m_pActivity;
+	}
+
+
+	// sValue: the ids of the linked contacts, separated by tabs; an unknown id is skipped.
+	protected bool SetContactLinks(
+		string sValue)
+	{
+		ActivityTemplate pActivity = GetEditedActivity();
+		if (pActivity == null) {
+			return false;
+		}
+		pActivity.Contacts.Clear();
+		foreach (string sId in (sValue ?? "").Split('\t')) {
+			Guid pId;
+			Contact pContact = Guid.TryParse(sId, out pId) ? m_pActFW.Contacts.GetContact(pId) : null;
+			if (pContact != null) {
+				pActivity.Contacts.Add(pContact);
+			}
+		}
+		return true;
+	}
+
+
+	protected bool SetOrganizer(
+		string sValue)
+	{
+		ActivityTemplate pActivity = GetEditedActivity();
+		User pUser = m_pActFW.Users.Find(pOne => pOne.UserId.ToString().Equals(sValue, StringComparison.OrdinalIgnoreCase));
+		if ((pActivity == null) || (pUser == null)) {
+			return false;
+		}
+		pActivity.Organizer = pUser;
+		return true;
+	}
+
+
+	// sValue: group names joined by ';'; an unknown name is skipped.
+	protected bool SetGroupNames(
+		string sValue)
+	{
+		ActivityTemplate pActivity = GetEditedActivity();
+		if (pActivity == null) {
+			return false;
+		}
+		ArrayList pGroupIds = ConvertGroupNamesToIDList((sValue ?? "").Split(';'));
+		pActivity.Groups.Clear();
+		foreach (Group pGroup in m_pActFW.Groups.GetGroups()) {
+			if (pGroupIds.Contains(pGroup.ID.ToString())) {
+				pActivity.Groups.Add(pGroup);
+			}
+		}
+		return true;
+	}
+
+
+	// The ids of the linked contacts, separated by tabs.
+	protected string GetLinkedContactIds()
+	{
+		string sIds = "";
+		foreach (Contact pContact in m_pActivity.Contacts) {
+			if (sIds.Length > 0) {
+				sIds = sIds + "\t";
+			}
+			sIds = sIds + pContact.ID.ToString();
+		}
+		return sIds;
 	}
 }

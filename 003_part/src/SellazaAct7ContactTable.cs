@@ -356,43 +356,10 @@ internal partial class SellazaAct7ContactTable
     }
 
     /// <summary>
-    /// One field description per contact field, and with bIncludeWebInfo the web links'; with
-    /// SORTFIELDLIST they come in the order of their display names.
+    /// One field description per contact field, and with bIncludeWebInfo the web links'.
     /// </summary>
     public virtual ArrayList GetFieldList(bool bIncludeWebInfo)
     {
-      ArrayList pResult = new ArrayList();
-
-      foreach (DBFieldDescriptor pFieldDesc in m_pActFW.Contacts.Fields)
-      {
-        string sFieldType = ((int)pFieldDesc.ACTFieldType).ToString();
-
-        pResult.Add(CreateFieldInfo(FixDisplayName(pFieldDesc.DisplayName),
-                                    pFieldDesc.ColumnName,
-                                    FixFieldType(pFieldDesc.ColumnName, sFieldType),
-                                    pFieldDesc.TableName,
-                                    ""));
-      }
-
-      if (bIncludeWebInfo == true)
-      {
-        ArrayList pWebInfo = GetWebInfoList();
-
-        if (pWebInfo != null)
-        {
-          pResult.AddRange(pWebInfo);
-        }
-      }
-
-      // Each description begins with its display name and a "\n", so ordering the text orders
-      // the display names.
-      if (m_bSortFieldList == true)
-      {
-        pResult.Sort(StringComparer.OrdinalIgnoreCase);
-      }
-
-      GC.KeepAlive(this);
-
-      return pResult;
+      return CreateFieldInfoList(m_pActFW.Contacts.Fields, (bIncludeWebInfo == true) ? GetWebInfoList() : null);
     }
 }

@@ -1,12 +1,15 @@
+using System;
 using System.Collections;
 using Act.Framework;
+using Act.Framework.Activities;
 using Act.Framework.Contacts;
 using Act.Framework.Groups;
 
 namespace SellazaAct7Lists
 {
   /// <summary>
-  /// One list of the framework's items, by type: 'C' contacts, 'G' groups, 'g' dynamic groups.
+  /// One list of the framework's items, by type: 'C' contacts, 'G' groups, 'g' dynamic groups,
+  /// 'A' activities.
   /// </summary>
   internal class ListManager
   {
@@ -32,6 +35,10 @@ namespace SellazaAct7Lists
       if (m_cType == 'C')
       {
         m_pItems.AddRange(m_pActFW.Contacts.GetContacts());
+      }
+      else if (m_cType == 'A')
+      {
+        m_pItems.AddRange(m_pActFW.Activities.GetActivities());
       }
       else
       {
@@ -79,6 +86,30 @@ namespace SellazaAct7Lists
       m_pItems = new ArrayList(pGroup.Contacts);
     }
 
+    /// <summary>
+    /// 'G' and 'g': the groups linked to the activity.
+    /// </summary>
+    public void RetrieveListByActivity(Activity pActivity)
+    {
+      m_pItems = new ArrayList();
+
+      foreach (Group pGroup in pActivity.Groups)
+      {
+        if (pGroup.IsDynamic == (m_cType == 'g'))
+        {
+          m_pItems.Add(pGroup);
+        }
+      }
+    }
+
+    /// <summary>
+    /// Keeps only the items that pass the test.
+    /// </summary>
+    public void Filter(Predicate<object> pKeep)
+    {
+      m_pItems = new ArrayList(Array.FindAll(m_pItems.ToArray(), pKeep));
+    }
+
     public void Sort(IComparer pOrder)
     {
       if (pOrder != null)
@@ -86,5 +117,12 @@ namespace SellazaAct7Lists
         m_pItems.Sort(pOrder);
       }
     }
+  }
+
+  /// <summary>
+  /// The type of a field of the activity table that nothing uses.
+  /// </summary>
+  internal class SellazaActivityListSplit
+  {
   }
 }

@@ -107,6 +107,8 @@ internal abstract class SellazaAct7Table
 
         public virtual bool    SetField(string sFieldName, byte[] cbValue){ return false; }
         public virtual bool    SetField(string sFieldName, ValueType bValue){ return false; }
+        public virtual bool    SetField(string sFieldName, bool bValue){ return SetField(sFieldName, (ValueType)bValue); }
+        public virtual bool    SetField(string sFieldName, DateTime dValue){ return SetField(sFieldName, (ValueType)dValue); }
         public virtual bool    CompleteRecord(string sID, bool bCompleteChildren, string sCode) { return true; }
 
       // Groups
@@ -506,6 +508,41 @@ internal abstract class SellazaAct7Table
                sFieldType     + "\n" +
                sTableName     + "\n" +
                sFlags         + "\n";
+      }
+
+      /*
+      * One CreateFieldInfo line per field, then the extra lines; with SORTFIELDLIST they come in
+      * the order of their display names.
+      */
+      protected ArrayList CreateFieldInfoList(System.Collections.Generic.IEnumerable<DBFieldDescriptor> pFields, ArrayList pExtra)
+      {
+        ArrayList pResult = new ArrayList();
+
+        foreach (DBFieldDescriptor pFieldDesc in pFields)
+        {
+          string sFieldType = ((int)pFieldDesc.ACTFieldType).ToString();
+
+          pResult.Add(CreateFieldInfo(FixDisplayName(pFieldDesc.DisplayName),
+                                      pFieldDesc.ColumnName,
+                                      FixFieldType(pFieldDesc.ColumnName, sFieldType),
+                                      pFieldDesc.TableName,
+                                      ""));
+        }
+
+        if (pExtra != null)
+        {
+          pResult.AddRange(pExtra);
+        }
+
+        // Each line begins with its display name and a "\n", so ordering the text orders the
+        // display names.
+        if (m_bSortFieldList == true)
+        {
+          pResult.Sort(StringComparer.OrdinalIgnoreCase);
+        }
+
+        GC.KeepAlive(this);
+        return pResult;
       }
 
       protected string GetAttachmentFieldAsString(string sFieldName, Attachment pAttachment)

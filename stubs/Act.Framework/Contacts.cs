@@ -34,7 +34,10 @@ namespace Act.Framework.MutableEntities
 
 		public abstract FieldDescriptorCollection Fields { get; }
 
-		public abstract void Update();
+		public virtual void Update()
+		{
+			Commit();
+		}
 
 		public void CancelUpdate()
 		{

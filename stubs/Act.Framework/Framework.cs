@@ -4,12 +4,15 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using Act.Framework.Activities;
 using Act.Framework.Contacts;
 using Act.Framework.Groups;
+using Act.Framework.Histories;
 using Act.Framework.Interfaces;
 using Act.Framework.MutableEntities;
 using Act.Framework.Phones;
 using Act.Framework.Security;
+using Act.Framework.SupplementalFiles;
 using Act.Framework.Utilities;
 
 namespace Act.Framework
@@ -23,13 +26,21 @@ namespace Act.Framework
 			Contacts = new ContactManager(this);
 			Groups = new GroupManager();
 			PhoneManager = new PhoneManager(this);
+			Activities = new ActivityManager(this);
+			Histories = new HistoryManager();
+			SupplementalFileManager = new SupplementalFileManager(this);
+			Users.Add(CurrentUser);
 		}
 
 		public User CurrentUser { get; private set; }
+		public List<User> Users { get; } = new List<User>();
 		public Preferences Preferences { get; private set; }
 		public ContactManager Contacts { get; private set; }
 		public GroupManager Groups { get; private set; }
 		public PhoneManager PhoneManager { get; private set; }
+		public ActivityManager Activities { get; private set; }
+		public HistoryManager Histories { get; private set; }
+		public SupplementalFileManager SupplementalFileManager { get; private set; }
 	}
 }
 

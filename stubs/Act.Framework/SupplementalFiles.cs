@@ -1,6 +1,7 @@
 // Stand-in for Act.Framework, the CRM's SDK (not served): file attachments.
 using System;
 using System.IO;
+using Act.Framework.Activities;
 
 namespace Act.Framework.SupplementalFiles
 {
@@ -44,6 +45,33 @@ namespace Act.Framework.SupplementalFiles
 		public string FileSizeDisplay
 		{
 			get { return ((FileSize + 1023) / 1024) + " KB"; }
+		}
+	}
+
+	public class SupplementalFileManager
+	{
+		private readonly ActFramework m_pActFW;
+
+		internal SupplementalFileManager(ActFramework pActFW)
+		{
+			m_pActFW = pActFW;
+		}
+
+		public Attachment CreateAttachment(AttachmentMate eMate, string sFileName, string sDisplayName, bool bPersonal)
+		{
+			return new Attachment(eMate, sFileName, sDisplayName, bPersonal);
+		}
+
+		// Detaches the attachment from the activity that holds it (pActivity, or any when null).
+		public void DeleteAttachment(Attachment pAttachment, Activity pActivity)
+		{
+			foreach (Activity pHolder in pActivity != null ? new[] { pActivity } : m_pActFW.Activities.GetActivities())
+			{
+				if (pAttachment != null && pHolder.Attachment == pAttachment)
+				{
+					pHolder.Attachment = null;
+				}
+			}
 		}
 	}
 }
