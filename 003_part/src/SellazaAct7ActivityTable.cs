@@ -1197,15 +1197,7 @@ internal class SellazaAct7ActivityTable : SellazaAct7Table
 			m_pActivities.Sort(new FieldValueComparer(pSortDescriptor.ColumnName, m_bSortAscending));
 		}
 
-		int iIndex;
-		m_iDBPos = -1;
-		for (iIndex=0;
-			 iIndex < m_pActivities.Count;
-			 iIndex++) {
-			if (m_pActivities[iIndex] == m_pActivity) {
-				m_iDBPos = iIndex;
-			}
-		}
+		m_iDBPos = (m_pActivity != null) ? m_pActivities.IndexOf(m_pActivity) : -1;
 		if (m_iDBPos == -1) {
 			m_pActivity = null;
 		}

@@ -335,15 +335,7 @@ internal partial class SellazaAct7ContactTable
         m_pContacts.Sort(pOrder);
       }
 
-      m_iDBPos = -1;
-
-      for (int iIndex = 0; iIndex < m_pContacts.Count; iIndex++)
-      {
-        if (m_pContacts[iIndex] == m_pContact)
-        {
-          m_iDBPos = iIndex;
-        }
-      }
+      m_iDBPos = (m_pContact != null) ? m_pContacts.IndexOf(m_pContact) : -1;
 
       if (m_iDBPos == -1 && m_bAddingRecord == false)
       {

@@ -28,6 +28,8 @@ namespace SellazaAct7Lists
 
     public object this[int iIndex] { get { return m_pItems[iIndex]; } }
 
+    public int IndexOf(object pItem) { return m_pItems.IndexOf(pItem); }
+
     public void RetrieveList()
     {
       m_pItems.Clear();

@@ -46,9 +46,7 @@ namespace jabber.client
 		// Opens the stream and reads the server's features; a client already connected starts over.
 		public void Connect()
 		{
-			StanzaStream pOld = m_pStream;
-			m_pStream = null;
-			IsAuthenticated = false;
+			StanzaStream pOld = Detach();
 			if (pOld != null)
 			{
 				pOld.Close();
@@ -109,9 +107,7 @@ namespace jabber.client
 
 		public void Close()
 		{
-			StanzaStream pStream = m_pStream;
-			m_pStream = null;
-			IsAuthenticated = false;
+			StanzaStream pStream = Detach();
 			if (pStream != null)
 			{
 				pStream.Close();
@@ -120,6 +116,15 @@ namespace jabber.client
 					OnDisconnect(this);
 				}
 			}
+		}
+
+		// Takes the stream out of use; the reading thread of a stream taken out stops quietly.
+		private StanzaStream Detach()
+		{
+			StanzaStream pStream = m_pStream;
+			m_pStream = null;
+			IsAuthenticated = false;
+			return pStream;
 		}
 
 		private void ReadLoop(StanzaStream pStream)
@@ -136,13 +141,7 @@ namespace jabber.client
 				}
 				if (pStream == m_pStream)
 				{
-					m_pStream = null;
-					IsAuthenticated = false;
-					pStream.Close();
-					if (OnDisconnect != null)
-					{
-						OnDisconnect(this);
-					}
+					Close();
 				}
 			}
 			catch (Exception ex)
@@ -150,8 +149,7 @@ namespace jabber.client
 				// A stream that Close() or Connect() ended is no error.
 				if (pStream == m_pStream)
 				{
-					m_pStream = null;
-					IsAuthenticated = false;
+					Detach();
 					Raise(OnError, ex);
 				}
 			}
@@ -166,7 +164,7 @@ namespace jabber.client
 					pStream.Open(Server);
 					break;
 				case "failure":
-					m_pStream = null;
+					Detach();
 					pStream.Close();
 					if (OnAuthError != null)
 					{
@@ -198,8 +196,7 @@ namespace jabber.client
 					}
 					break;
 				case "error":
-					m_pStream = null;
-					IsAuthenticated = false;
+					Detach();
 					pStream.Close();
 					if (OnStreamError != null)
 					{
