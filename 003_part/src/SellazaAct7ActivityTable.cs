@@ -153,8 +153,7 @@ internal class SellazaAct7ActivityTable : SellazaAct7Table
 
         if (sFieldName != null)
         {
-            // The endless recurrence flag lives on the recurrence spec and is set directly; this
-            // branch leaves the return value false.
+            // The endless recurrence flag lives on the recurrence spec and is set directly.
             if (sFieldName.Equals("ISRECURENDLESS"))
             {
                 if (m_bAddingRecord)
@@ -165,6 +164,7 @@ internal class SellazaAct7ActivityTable : SellazaAct7Table
                 {
                     m_pActivity.RecurSpec.IsEndless = bValue;
                 }
+                bRetval = true;
 
             } else if (m_bAddingRecord)  
             {
@@ -194,10 +194,12 @@ internal class SellazaAct7ActivityTable : SellazaAct7Table
 
     {
 
+        bool bRetval = false;
+
         if (sFieldName != null)
         {
             // The recurrence end date is set on the recurrence spec directly, not through a field
-            // descriptor. This overload returns false even when the value was set.
+            // descriptor.
             if (sFieldName.Equals("RECURENDDATE"))
             {
                 if (m_bAddingRecord)
@@ -208,13 +210,14 @@ internal class SellazaAct7ActivityTable : SellazaAct7Table
                 {
                     m_pActivity.RecurSpec.EndDate = dValue;
                 }
+                bRetval = true;
 
             }
             else if (m_bAddingRecord)
             {
                 FieldDescriptor pDescriptor;
                 pDescriptor = m_pActFW.Activities.GetFieldDescriptor(sFieldName);
-                InternalSetField(pDescriptor,
+                bRetval = InternalSetField(pDescriptor,
                                            m_pActivityTemplate,
                                            dValue);
             }
@@ -222,12 +225,12 @@ internal class SellazaAct7ActivityTable : SellazaAct7Table
             {
                 FieldDescriptor pDescriptor;
                 pDescriptor = m_pActFW.Activities.GetFieldDescriptor(sFieldName);
-                InternalSetField(pDescriptor,
+                bRetval = InternalSetField(pDescriptor,
                                            m_pActivity,
                                            dValue);
             }
         }
-        return false;
+        return bRetval;
     }
 
     public override bool SetField(

@@ -148,8 +148,9 @@ public class ActivityTableTests
         m_pTable.SetField("LOCATION", "Room 4");
         m_pTable.SetField("PRIORITY", "3");
         m_pTable.SetField("DURATIONDAYSUP", (ValueType)1.5);
-        m_pTable.SetField("ISRECURENDLESS", true);
-        m_pTable.SetField("RECURENDDATE", new DateTime(2027, 1, 31));
+        Assert.True(m_pTable.SetField("ISRECURENDLESS", true));
+        Assert.True(m_pTable.SetField("RECURENDDATE", new DateTime(2027, 1, 31)));
+        Assert.True(m_pTable.SetField("STARTTIME", new DateTime(2026, 3, 3, 14, 30, 0)));
         m_pTable.SaveRecord();
 
         Assert.Equal("Room 4", m_pTable.GetFieldAsString("LOCATION"));
@@ -158,7 +159,7 @@ public class ActivityTableTests
         Assert.True(m_pTable.GetFieldAsBool("ISRECURENDLESS"));
         Assert.Equal("True", m_pTable.GetFieldAsString("ISRECURENDLESS"));
         Assert.Equal(new DateTime(2027, 1, 31), m_pTable.GetFieldAsDate("RECURENDDATE"));
-        Assert.Equal("2026-03-03 09:00:00", m_pTable.GetFieldAsString("STARTTIME"));
+        Assert.Equal("2026-03-03 14:30:00", m_pTable.GetFieldAsString("STARTTIME"));
         Assert.False(m_pTable.GetFieldAsBool("ISCLEARED"));
 
         Assert.Equal("5", m_pTable.FixFieldType("DETAILS", "10"));
