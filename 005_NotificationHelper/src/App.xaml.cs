@@ -317,7 +317,7 @@ namespace NotificationHelper
                         // arguments were built with "-callback" and "-callbackargs" keys, as
                         // SendNotification does.
                         sName = sArg.Substring(1, nEquals - 1);
-                        sValue = sArg.Substring(nEquals + 1);
+                        sValue = Uri.UnescapeDataString(sArg.Substring(nEquals + 1));
                     }
                     else
                     {
@@ -339,7 +339,7 @@ namespace NotificationHelper
                         // The callback is started through the shell's default handler, so it can
                         // be a document or a URL as well as an executable. A failure to start is
                         // logged, and the notifications are still cleared afterwards.
-                        Process.Start(sCallback, sCallbackArgs);
+                        Process.Start(new ProcessStartInfo(sCallback, sCallbackArgs) { UseShellExecute = true });
                     }
                     catch (Exception x)
                     {
