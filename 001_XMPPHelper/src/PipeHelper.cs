@@ -93,10 +93,10 @@ namespace XMPPHelper
 			int nLength = 0;
 
 			try {
-				InputPipe.Read (nBuffer, 0, 4);
+				ReadFully (nBuffer, 4);
 				nLength = BitConverter.ToInt32 (nBuffer, 0);
 
-				InputPipe.Read (nBuffer, 0, 4);
+				ReadFully (nBuffer, 4);
 				nLength = BitConverter.ToInt32 (nBuffer, 0);
 
 				if (nLength < 0) {
@@ -128,6 +128,20 @@ namespace XMPPHelper
 			return sRet;
 		}
 
+		// Reads exactly nCount bytes; a pipe that closes first throws
+		protected void ReadFully( byte[] nBuffer, int nCount )
+		{
+			int nRead = 0;
+
+			while (nRead < nCount) {
+				int n = InputPipe.Read (nBuffer, nRead, nCount - nRead);
+				if (n <= 0) {
+					throw new IOException ("Pipe closed before message was complete");
+				}
+				nRead += n;
+			}
+		}
+
 		public bool WriteString(string sData)
 		{
 			byte[] sBytes = null;
@@ -149,7 +163,7 @@ namespace XMPPHelper
 
 				bOutputBuffer = mem.ToArray ();
 
-				OutputPipe.BeginWrite (bOutputBuffer, 0, bOutputBuffer.Length, null, new object());
+				OutputPipe.Write (bOutputBuffer, 0, bOutputBuffer.Length);
 
 				bRet = true;
 			} catch (IOException e) {
@@ -162,8 +176,12 @@ namespace XMPPHelper
 
 		public void Close()
 		{
-			InputPipe.Disconnect ();
-			OutputPipe.Disconnect ();
+			if (InputPipe.IsConnected) {
+				InputPipe.Disconnect ();
+			}
+			if (OutputPipe.IsConnected) {
+				OutputPipe.Disconnect ();
+			}
 			InputPipe.Close ();
 			OutputPipe.Close ();
             InputPipe = null;

@@ -219,7 +219,7 @@ namespace XMPPHelper
 			this.Client.OnStreamError += new jabber.protocol.ProtocolHandler (Client_OnStreamError);
 			this.Client.OnAuthError += new jabber.protocol.ProtocolHandler (Client_OnAuthError);
 
-			this.Client.PlaintextAuth = true;
+			this.Client.PlaintextAuth = false;
 		}
 
 		private void Client_OnAuthError (object sender, System.Xml.XmlElement rp)
@@ -281,7 +281,9 @@ namespace XMPPHelper
 
 			if (PipeMode) {
 				lock (MessagesList) {
-					MessagesList.Add (translateSend (msg.From) + "\n" + translateSend (msg.Body));
+					if (msg.Body != null) {
+						MessagesList.Add (translateSend (msg.From) + "\n" + translateSend (msg.Body));
+					}
 				}
 			} else {
 				SendWindowMessage ();
@@ -421,9 +423,12 @@ namespace XMPPHelper
 
 									if (ClientMap.ContainsKey (sId)) {
 										Log.log ("RunPipeLoop() ClientMap already has id: " + sId);
+										ClientMap [sId].Disconnect ();
 									}
 
-									ClientMap [sId] = tempProgram;
+									lock (ClientMap) {
+										ClientMap [sId] = tempProgram;
+									}
 
 									Log.log ("Starting new client for user: " + tempProgram.User + " (ID=" + sId + ") (Resource=" + tempProgram.Resource + ")");
 								} else if (sStatus.Equals ("STOP", StringComparison.CurrentCultureIgnoreCase)) {
@@ -435,7 +440,9 @@ namespace XMPPHelper
 										Log.log ("Stopping client: " + tempProgram.User);
 
 										tempProgram.Disconnect ();
-										ClientMap.Remove (sId);
+										lock (ClientMap) {
+											ClientMap.Remove (sId);
+										}
 									} else {
 										Log.log ("Unabled to find client for the specified id to stop (" + sId + ")");
 									}
@@ -446,7 +453,7 @@ namespace XMPPHelper
 
 									if (tempProgram != null) {
 										tempProgram.LastTo = parts[s++];	// Save this info in-case we have to resend the message later (in the case of the authentication failing)
-										tempProgram.LastBody = parts[s++];
+										tempProgram.LastBody = translateReceive (parts[s++]);
 
 										Log.log ("Sending message to " + tempProgram.LastTo + ": " + tempProgram.LastBody);
 
@@ -505,35 +512,37 @@ namespace XMPPHelper
 				while (!Stopping) {
 					bFoundMessage = false;
 
-					nKeysNum = ClientMap.Keys.Count;
+					lock (ClientMap) {
+						nKeysNum = ClientMap.Keys.Count;
 
-					for (i = 0; i < nKeysNum; i++) {
-						sId = ClientMap.Keys.ElementAt(i);
-						tempProgram = ClientMap.ContainsKey(sId) ? ClientMap [sId] : null;
+						for (i = 0; i < nKeysNum; i++) {
+							sId = ClientMap.Keys.ElementAt(i);
+							tempProgram = ClientMap.ContainsKey(sId) ? ClientMap [sId] : null;
 
-						if (tempProgram != null) {
-							lock (tempProgram.MessagesList) {
-								nMessagesNum = tempProgram.MessagesList.Count;
+							if (tempProgram != null) {
+								lock (tempProgram.MessagesList) {
+									nMessagesNum = tempProgram.MessagesList.Count;
 
-								for (m = 0; m < nMessagesNum; m++) {
-									string sMessage = translateSend ("RECEIVE") + "\n" + translateSend (sId) + "\n" + tempProgram.MessagesList [m];
+									for (m = 0; m < nMessagesNum; m++) {
+										string sMessage = translateSend ("RECEIVE") + "\n" + translateSend (sId) + "\n" + tempProgram.MessagesList [m];
 
-									Log.log("Received message: " + sMessage.Replace("\n", "<LF>") );
+										Log.log("Received message: " + sMessage.Replace("\n", "<LF>") );
 
-									this.PipeHelper.WriteString (sMessage );
+										this.PipeHelper.WriteString (sMessage );
+									}
+
+									if (nMessagesNum > 0) {
+										bFoundMessage = true;
+									}
+
+									tempProgram.MessagesList.Clear ();
 								}
-
-								if (nMessagesNum > 0) {
-									bFoundMessage = true;
-								}
-
-								tempProgram.MessagesList.Clear ();
 							}
 						}
 					}
 
 					if (bFoundMessage) {
-						tempProgram.SendWindowMessage();
+						this.SendWindowMessage();
 					}
 
 					System.Threading.Thread.Sleep (1000);

@@ -1,8 +1,10 @@
 // Stand-in for jabber-net (not served on NuGet): a small XMPP client over plain TCP, written from
-// RFC 6120/6121: stream, SASL PLAIN, resource binding, presence and chat messages. No TLS.
+// RFC 6120/6121: stream, SASL SCRAM-SHA-1 (RFC 5802) or PLAIN, resource binding, presence and
+// messages. No TLS, so PLAIN, which sends the password as it is, is used only where PlaintextAuth allows.
 using System;
 using System.IO;
 using System.Net.Security;
+using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Xml;
@@ -21,6 +23,7 @@ namespace jabber.client
 
 		private StanzaStream m_pStream;
 		private XmlElement m_pFeatures;
+		private string m_sScramFirst;
 
 		public string NetworkHost { get; set; }
 		public string User { get; set; }
@@ -73,7 +76,8 @@ namespace jabber.client
 			}
 		}
 
-		// SASL PLAIN with User and Password; the rest of the login runs on the reading thread.
+		// SASL SCRAM-SHA-1, or PLAIN where PlaintextAuth allows, with User and Password; the rest of
+		// the login runs on the reading thread.
 		public void Login()
 		{
 			StanzaStream pStream = m_pStream;
@@ -81,19 +85,74 @@ namespace jabber.client
 			{
 				return;
 			}
-			if (!PlaintextAuth || m_pFeatures == null || m_pFeatures.GetElementsByTagName("mechanisms", URI.SASL).Count == 0)
+
+			string sUser = User.Contains("@") ? User.Substring(0, User.IndexOf('@')) : User;
+			string sAuth;
+			if (Offers("SCRAM-SHA-1"))
 			{
-				Raise(OnError, new InvalidOperationException("The server offers no plain text login"));
+				m_sScramFirst = "n=" + sUser.Replace("=", "=3D").Replace(",", "=2C") + ",r=" + Guid.NewGuid().ToString("N");
+				sAuth = "<auth xmlns='" + URI.SASL + "' mechanism='SCRAM-SHA-1'>" + Base64("n,," + m_sScramFirst) + "</auth>";
+			}
+			else if (PlaintextAuth && Offers("PLAIN"))
+			{
+				sAuth = "<auth xmlns='" + URI.SASL + "' mechanism='PLAIN'>" + Base64("\0" + sUser + "\0" + Password) + "</auth>";
+			}
+			else
+			{
+				Raise(OnError, new InvalidOperationException("The server offers no login that keeps the password hidden"));
 				return;
 			}
 
-			string sUser = User.Contains("@") ? User.Substring(0, User.IndexOf('@')) : User;
-			string sPlain = Convert.ToBase64String(Encoding.UTF8.GetBytes("\0" + sUser + "\0" + Password));
-
 			Thread pThread = new Thread(() => ReadLoop(pStream));
 			pThread.IsBackground = true;
-			pStream.Write("<auth xmlns='" + URI.SASL + "' mechanism='PLAIN'>" + sPlain + "</auth>");
+			pStream.Write(sAuth);
 			pThread.Start();
+		}
+
+		private bool Offers(string sMechanism)
+		{
+			if (m_pFeatures != null)
+			{
+				foreach (XmlNode pMechanism in m_pFeatures.GetElementsByTagName("mechanism", URI.SASL))
+				{
+					if (pMechanism.InnerText == sMechanism)
+					{
+						return true;
+					}
+				}
+			}
+			return false;
+		}
+
+		private static string Base64(string sText)
+		{
+			return Convert.ToBase64String(Encoding.UTF8.GetBytes(sText));
+		}
+
+		// RFC 5802, 3: the client's final message, with its proof, to the server's first message.
+		// The server's signature in its success is not checked.
+		private string ScramFinal(string sServerFirst)
+		{
+			string sNonce = null;
+			byte[] pSalt = null;
+			int iIterations = 0;
+			foreach (string sPart in sServerFirst.Split(','))
+			{
+				if (sPart.StartsWith("r=")) sNonce = sPart.Substring(2);
+				else if (sPart.StartsWith("s=")) pSalt = Convert.FromBase64String(sPart.Substring(2));
+				else if (sPart.StartsWith("i=")) iIterations = int.Parse(sPart.Substring(2));
+			}
+
+			string sFinal = "c=biws,r=" + sNonce;
+			byte[] pSalted = new Rfc2898DeriveBytes(Password, pSalt, iIterations).GetBytes(20);
+			byte[] pProof = new HMACSHA1(pSalted).ComputeHash(Encoding.UTF8.GetBytes("Client Key"));
+			byte[] pStoredKey = SHA1.Create().ComputeHash(pProof);
+			byte[] pSignature = new HMACSHA1(pStoredKey).ComputeHash(Encoding.UTF8.GetBytes(m_sScramFirst + "," + sServerFirst + "," + sFinal));
+			for (int i = 0; i < pProof.Length; i++)
+			{
+				pProof[i] ^= pSignature[i];
+			}
+			return sFinal + ",p=" + Convert.ToBase64String(pProof);
 		}
 
 		public void Message(string sTo, string sBody)
@@ -160,6 +219,10 @@ namespace jabber.client
 		{
 			switch (pStanza.LocalName)
 			{
+				case "challenge":
+					string sServerFirst = Encoding.UTF8.GetString(Convert.FromBase64String(pStanza.InnerText));
+					pStream.Write("<response xmlns='" + URI.SASL + "'>" + Base64(ScramFinal(sServerFirst)) + "</response>");
+					break;
 				case "success":
 					pStream.Open(Server);
 					break;
@@ -190,7 +253,7 @@ namespace jabber.client
 					break;
 				case "message":
 					Message pMessage = new Message(pStanza);
-					if (pMessage.Body != null && OnMessage != null)
+					if (OnMessage != null)
 					{
 						OnMessage(this, pMessage);
 					}

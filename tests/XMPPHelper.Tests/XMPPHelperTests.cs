@@ -2,8 +2,12 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using jabber.client;
+using jabber.connection;
 using Microsoft.Win32;
 using Xunit;
 
@@ -129,6 +133,18 @@ public class XMPPHelperTests
             pHost.WaitFor("RECEIVE|2|alice@localhost/r1|hello");
             pHelper.WaitFor("PostMessage(1, 32772, 0, 0)");
 
+            // A message without a body (a typing notice) is passed over, and the client goes on.
+            JabberClient pPeer = new JabberClient { NetworkHost = "127.0.0.1", Server = "localhost", User = "alice", Password = "P", Resource = "raw" };
+            StanzaStream pPeerStream = null;
+            pPeer.OnConnect += (s, pStream) => pPeerStream = pStream;
+            pPeer.OnAuthenticate += s => pPeerStream.Write("<message to='bob@localhost/r2' type='chat'><composing xmlns='http://jabber.org/protocol/chatstates'/></message>");
+            pPeer.Connect();
+            pPeer.Login();
+            pHelper.WaitFor("OnMessage() alice@localhost/raw: ");
+            pPeer.Message("bob@localhost/r2", "after typing");
+            pHost.WaitFor("RECEIVE|2|alice@localhost/raw|after typing");
+            pPeer.Close();
+
             pHost.Send("SEND|7|bob@localhost/r2|lost");
             pHelper.WaitFor("Failed to find user id to send message to (ID=7)");
 
@@ -141,6 +157,40 @@ public class XMPPHelperTests
             Assert.Contains("BriveNo EXIT", pHelper.Output);
             Assert.True(pHost.Exited(5000));
         }
+    }
+
+    [Fact]
+    public void PasswordIsNotSentInClearWhereOnlyPlainIsOffered()
+    {
+        TcpListener pServer = new TcpListener(IPAddress.Loopback, 0);
+        pServer.Start();
+        using (Run pRun = Login("alice", "P", "-Port=" + ((IPEndPoint)pServer.LocalEndpoint).Port))
+        using (TcpClient pTcp = pServer.AcceptTcpClient())
+        {
+            NetworkStream pNet = pTcp.GetStream();
+            byte[] pFeatures = Encoding.UTF8.GetBytes("<?xml version='1.0'?><stream:stream from='localhost' id='1' xmlns='jabber:client' xmlns:stream='http://etherx.jabber.org/streams' version='1.0'>" +
+                "<stream:features><mechanisms xmlns='urn:ietf:params:xml:ns:xmpp-sasl'><mechanism>PLAIN</mechanism></mechanisms></stream:features>");
+            pNet.Write(pFeatures, 0, pFeatures.Length);
+            pRun.WaitFor("OnError()");
+
+            StringBuilder sbSent = new StringBuilder();
+            byte[] pBuffer = new byte[4096];
+            pNet.ReadTimeout = 1000;
+            try
+            {
+                int n;
+                while ((n = pNet.Read(pBuffer, 0, pBuffer.Length)) > 0)
+                {
+                    sbSent.Append(Encoding.UTF8.GetString(pBuffer, 0, n));
+                }
+            }
+            catch (IOException)
+            {
+            }
+            Assert.Contains("<stream:stream", sbSent.ToString());
+            Assert.DoesNotContain("<auth", sbSent.ToString());
+        }
+        pServer.Stop();
     }
 
     // Flushed at once: Mono would write the registry file later, after the helper has read it.
