@@ -242,16 +242,16 @@ namespace FirebaseMessagingHelper {
         }
 
         private void SendMessageAndExit(List<Object> list) {
-            SendMessage(list);
+            bool bSent = SendMessage(list);
             PipeListener.ClosePipes();
             Log.d(TAG, "Exiting...");
-            Environment.Exit(0);
+            Environment.Exit(bSent ? 0 : 1);
         }
 
-        private void SendMessage(List<Object> list) {
+        private bool SendMessage(List<Object> list) {
             if(list == null || list.Count < 2) {
                 Log.e(TAG, "SendMessage() Insufficient parameters");
-                return;
+                return false;
             }
             int nIndex = 0;
             string sToken = list[nIndex++] as string;
@@ -259,21 +259,25 @@ namespace FirebaseMessagingHelper {
             string sNotificationText = list[nIndex++] as string;
             string sError = null;
             Log.d(TAG, "Sending message...");
-            FirebaseCloudMessagingHelper.SendStartWifiSyncMessage(sToken, sIPAddress, sNotificationText, out sError);
+            bool bSent = FirebaseCloudMessagingHelper.SendStartWifiSyncMessage(sToken, sIPAddress, sNotificationText, out sError);
+            if(!bSent) {
+                Log.e(TAG, "SendMessage() failed: " + sError);
+            }
             Log.d(TAG, "Done sending message");
+            return bSent;
         }
 
         private void SendSyncMessageAndExit(List<Object> list) {
-            SendSyncMessage(list);
+            bool bSent = SendSyncMessage(list);
             PipeListener.ClosePipes();
             Log.d(TAG, "Exiting...");
-            Environment.Exit(0);
+            Environment.Exit(bSent ? 0 : 1);
         }
 
-        private void SendSyncMessage(List<Object> list) {
+        private bool SendSyncMessage(List<Object> list) {
             if(list == null || list.Count < 2) {
                 Log.e(TAG, "SendSyncMessage() Insufficient parameters");
-                return;
+                return false;
             }
             int nIndex = 0;
             string sToken = list[nIndex++] as string;
@@ -281,8 +285,12 @@ namespace FirebaseMessagingHelper {
             string sNotificationText = list[nIndex++] as string;
             string sError = null;
             Log.d(TAG, "Sending message...");
-            FirebaseCloudMessagingHelper.SendStartSyncMessage(sToken, sAction, sNotificationText, out sError);
+            bool bSent = FirebaseCloudMessagingHelper.SendStartSyncMessage(sToken, sAction, sNotificationText, out sError);
+            if(!bSent) {
+                Log.e(TAG, "SendSyncMessage() failed: " + sError);
+            }
             Log.d(TAG, "Done sending message");
+            return bSent;
         }
     }
 }

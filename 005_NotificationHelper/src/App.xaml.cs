@@ -281,9 +281,9 @@ namespace NotificationHelper
             }
             catch (Exception x)
             {
-                // Any failure is only logged and the app is not shut down. On the toast-activated
-                // path the process may then keep running with no window.
+                // Any failure is logged and the windowless process exits, reporting the failure
                 Log.e(TAG, "OnStartup()", x);
+                Environment.Exit(1);
             }
         }
 
