@@ -138,9 +138,9 @@ namespace XMPPHelper
 				
 					Console.Out.WriteLine ("Connected");
 
-					bool bBlah = true;
+					bool bRunning = true;
 
-					while (bBlah) {
+					while (bRunning) {
 						System.Threading.Thread.Sleep( 1000 );
 					}
 					client.Disconnect ();
@@ -272,7 +272,7 @@ namespace XMPPHelper
 
 		private void Client_OnMessage (object sender, jabber.protocol.client.Message msg)
 		{
-			if ((object)msg == null) {
+			if (msg == null) {
 				Log.log ("OnMessage() no msg");
 			}
 
