@@ -212,8 +212,7 @@ internal abstract class SellazaAct7Table
 
         public virtual void SetCurrentGroupIndex(int iGroupIndex)
         {
-          string sOnGroupMsg = "SellazaAct7Table::SetCurrentGroupIndex(" + iGroupIndex.ToString() + ") - m_iOnGroup = " + m_iOnGroup.ToString();
-          Module1.SellazaLogWrite(sOnGroupMsg);
+          Module1.SellazaLogWrite("SellazaAct7Table::SetCurrentGroupIndex(" + iGroupIndex.ToString() + ") - m_iOnGroup = " + m_iOnGroup.ToString());
 
           // Re-sorting here rebuilds the record set for the new group, and the position is reset
           // to -1 so the next move starts from the top; setting the same index does nothing.
@@ -894,10 +893,8 @@ internal partial class SellazaAct7ContactTable : SellazaAct7Table
     {
       int     iIndex, iCount;
       string  sResult;
-      string  sName;
 
       sResult         = "";
-      sName           = "";
 
       iCount          = -1;
       iIndex          = 0;
@@ -932,9 +929,8 @@ internal partial class SellazaAct7ContactTable : SellazaAct7Table
         pGroupsList.RetrieveListByContact(m_pContact, null);      
       
         iCount              = pGroupsList.Count;
-        string sCount       = iCount.ToString();
 
-        Module1.SellazaLogWrite("GetGroupNames() Retrieving dynamic groups (" + sCount + ")");
+        Module1.SellazaLogWrite("GetGroupNames() Retrieving dynamic groups (" + iCount + ")");
 
         for (iIndex = 0; iIndex < iCount; iIndex++)
         {
@@ -962,8 +958,8 @@ internal partial class SellazaAct7ContactTable : SellazaAct7Table
     {
       string              result          = "";
       string              source;
-      int                 iCount1         = 0;
-      int                 iCount2         = 0;      
+      int                 iURLGroupIndex  = 0;
+      int                 iURLGroupsCount = 0;
       MutableEntityURL    currentURL      = null;
       MutableEntityURLGroup urlGrp        = null;
       int                 ignored         = 0;
@@ -982,21 +978,14 @@ internal partial class SellazaAct7ContactTable : SellazaAct7Table
 
 
       ContactURLs    urlCollection     = new ContactURLs(m_pActFW.Preferences.UserPreferences, "", m_pActFW.Contacts);      
-      iCount2                          = 0;
-      iCount1                          = 0;
 
       try 
       {
-        urlGrp                       = null;
-        currentURL                   = null;
-        iCount2                      = 0;
-        iCount1                      = 0;
-        iCount2                      = urlCollection.MutableEntityURLGroups.Count;
-        iCount1                      = 0;
+        iURLGroupsCount              = urlCollection.MutableEntityURLGroups.Count;
 
-        while (iCount1 < iCount2) 
+        while (iURLGroupIndex < iURLGroupsCount) 
         {
-          urlGrp                     = urlCollection.MutableEntityURLGroups[iCount1] as MutableEntityURLGroup;
+          urlGrp                     = urlCollection.MutableEntityURLGroups[iURLGroupIndex] as MutableEntityURLGroup;
 
           iURLFieldsCount            = urlGrp.MutableEntityURLs.Count;
           iURLFieldIndex             = 0;
@@ -1077,7 +1066,7 @@ internal partial class SellazaAct7ContactTable : SellazaAct7Table
             iURLFieldIndex++;
           }
 
-          iCount1++;
+          iURLGroupIndex++;
         }
 
         Module1.SellazaLogWrite("Found " + used + " urls, " + ignored + " ignored");
