@@ -100,13 +100,13 @@ namespace FirebaseMessagingHelper {
             catch(Exception ex) {
                 bool bHandled = false;
                 if(ex is AggregateException) {
-                    FirebaseMessagingException aggregateException = (ex as AggregateException).InnerException as FirebaseMessagingException;
-                    if(aggregateException != null) {
-                        if(aggregateException.ErrorCode == ErrorCode.NotFound) {
+                    FirebaseMessagingException messagingException = (ex as AggregateException).InnerException as FirebaseMessagingException;
+                    if(messagingException != null) {
+                        if(messagingException.ErrorCode == ErrorCode.NotFound) {
                             sError = App.GetString("InvalidFCMID");
                         }
                         else {
-                            sError = aggregateException.ErrorCode.ToString();
+                            sError = messagingException.ErrorCode.ToString();
                         }
                         bHandled = true;
                     }
